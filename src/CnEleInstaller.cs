@@ -54,7 +54,7 @@ public class CnEleInstaller : System.Configuration.Install.Installer
         // Réglage des bundle source
         string bundlePath = Path.Combine(Context.Parameters["target"], "CADnorm_ELE.bundle\\Contents");
         ProcessStartInfo startInfo = new ProcessStartInfo(Path.Combine(bundlePath, "Cn_Ele_LayerSettings.exe"), $"\"{bundlePath}\"");
-        Process exeProcess = new Process { StartInfo = startInfo };
+        using Process exeProcess = new Process { StartInfo = startInfo };
         exeProcess.Start();
         exeProcess.WaitForExit();
         }
